@@ -148,8 +148,8 @@ namespace Maestro.Service
         {
             try
             {
-                // Any failure here, including a missing key, is only traced, leaving version 0 and
-                // a null connection string.
+                // A missing key or value gives version 0 and the local connection string. Any
+                // other failure is only traced.
                 using (RegistryKey key = Seagull.Framework.Utility.RegistryUtility.OpenKeyReadOnly(Storage.Registry.RootName, "Root:Settings"))
                 {
                     _settingsVersion = Seagull.Framework.Utility.RegistryUtility.GetInt(key, "Settings Version", 0);
