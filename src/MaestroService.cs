@@ -21,15 +21,15 @@ namespace Maestro.Service
     {
         private const double _clusterCheckInterval = 60000;   // 60 x 1000 ms = 1 min
 
-        private const string SyntaxSelectJobs = "SELECT * FROM Jobs";
-        private const string SyntaxCreateJobs =
+        internal const string SyntaxSelectJobs = "SELECT * FROM Jobs";
+        internal const string SyntaxCreateJobs =
             "CREATE TABLE Jobs (JobGuid nvarchar(40) NOT NULL PRIMARY KEY, ComputerName nvarchar(4000), " +
             "ComputerGuid nvarchar(40), PrinterName nvarchar(4000), PrinterGuid nvarchar(40), SpoolerID int, " +
             "DocumentName nvarchar(4000), MachineName nvarchar(4000), UserName nvarchar(4000), SubmittedTime datetime, " +
             "SchedulePriority int, ScheduleStartTime int, ScheduleUntilTime int, DataType nvarchar(4000), " +
             "NotifyUser nvarchar(4000), PrintProcessor nvarchar(4000), LastUpdatedTicks bigint)";
-        private const string SyntaxSelectJobStatus = "SELECT * FROM JobStatus";
-        private const string SyntaxCreateJobStatus =
+        internal const string SyntaxSelectJobStatus = "SELECT * FROM JobStatus";
+        internal const string SyntaxCreateJobStatus =
             "CREATE TABLE JobStatus (JobGuid nvarchar(40) NOT NULL PRIMARY KEY, Size bigint, PagesTotal bigint, " +
             "PagesPrinted bigint, Status nvarchar(4000), StatusFlags bigint, Errors int, Warnings int, Finalized bit, " +
             "LastUpdatedTicks bigint)";

@@ -54,7 +54,7 @@ namespace Maestro.Service
 
                     // do a sanity check if versions are the same - favor the lower-sorting computer name
                     if (settingsVersion == _settingsVersion && sourceComputerName != MaestroService.ComputerName)
-                        doUpdate = MaestroService.ComputerName.CompareTo(sourceComputerName) <= 0;
+                        doUpdate = MaestroService.ComputerName.CompareTo(sourceComputerName) >= 0;
 
                     if (doUpdate)
                     {
