@@ -10,7 +10,6 @@ using Xunit;
 
 namespace Maestro.Service.Tests
 {
-    [Collection("Service")]
     public class ServiceTests
     {
         private class InProcessService : MaestroService
@@ -46,6 +45,24 @@ namespace Maestro.Service.Tests
                 Assert.Equal(Storage.LocalConnectionString, key.GetValue("Database Connection"));
                 Assert.Equal(0, key.GetValue("Settings Version"));
             }
+        }
+
+        [Fact]
+        public void ActivePeersComeFromThePeerCacheWithoutThisComputer()
+        {
+            ClusterHelper.InitializeCluster();
+            Directory.CreateDirectory(Path.GetDirectoryName(ClusterHelper.PeerCachePath));
+            File.WriteAllLines(ClusterHelper.PeerCachePath, new[] { "PEER1", "", "  ", MaestroService.ComputerName, " PEER2 " });
+            try
+            {
+                StringCollection peers = MaestroService.GetActivePeers(PeerIdentifierType.byName);
+                Assert.Equal(new[] { "PEER1", "PEER2" }, peers.Cast<string>().ToArray());
+            }
+            finally
+            {
+                File.Delete(ClusterHelper.PeerCachePath);
+            }
+            Assert.Empty(MaestroService.GetActivePeers(PeerIdentifierType.byName));
         }
     }
 }
