@@ -464,7 +464,8 @@ namespace Maestro.Service
 
         private bool CreateCategories()
         {
-            // Once it has succeeded, the category check is not repeated in this process.
+            // Once it has succeeded, the category check is not repeated until Stop deletes the
+            // category.
             if (m_bCategoriesCreated)
             {
                 return true;
@@ -546,6 +547,7 @@ namespace Maestro.Service
                 }
 
                 PerformanceCounterCategory.Delete(cnsCategory);
+                m_bCategoriesCreated = false;
             }
             catch (Exception ex)
             {
