@@ -25,26 +25,38 @@ namespace Maestro.Service.Tests
         [Fact]
         public void UpdatesSinceATimeHoldOnlyWhatChangedAfterIt()
         {
-            AddJob(1, JobStatusValues.Spooling);
-            AddJob(2, JobStatusValues.Spooling);
-            AddJob(3, JobStatusValues.Spooling);
+            for (int jobId = 1; jobId <= 4; jobId++)
+            {
+                AddJob(jobId, JobStatusValues.Spooling);
+            }
             long since = TimestampProvider.GetCurrentTimeTicks();
 
             _printer.SetJobStatus(1, (uint)JobStatusValues.Printing, "Printing", 0, 1);
             _printer.UpdatePagesPrinted(2, 3, 2);
+            _printer.UpdateJobStatusTable(3, "Errors", 4);
+            _printer.UpdateJobSchedule(1, new PrintJobSchedule { Priority = 9, StartTime = 60, UntilTime = 120 });
+            _printer.UpdateJobsTable(1, "DocumentName", "renamed.doc");
 
             NetworkDataSet updates = new NetworkDataSet();
             _printer.GetPrintJobsUpdates(updates, since);
 
-            Assert.Equal(0, updates.Jobs.Rows.Count);
-            Assert.Equal(2, updates.JobStatus.Count);
+            NetworkDataSet.JobsRow job = (NetworkDataSet.JobsRow)updates.Jobs.Rows[0];
+            Assert.Equal(1, updates.Jobs.Rows.Count);
+            Assert.Equal(_printer.GetJobGuid(1), job.JobGuid);
+            Assert.Equal(9, job.SchedulePriority);
+            Assert.Equal("renamed.doc", job.DocumentName);
+            Assert.Equal(3, updates.JobStatus.Count);
             Assert.Equal("Printing", updates.JobStatus.FindByJobGuid(_printer.GetJobGuid(1)).Status);
             Assert.Equal(3u, updates.JobStatus.FindByJobGuid(_printer.GetJobGuid(2)).PagesPrinted);
+            Assert.Equal(4, updates.JobStatus.FindByJobGuid(_printer.GetJobGuid(3)).Errors);
 
-            NetworkDataSet all = new NetworkDataSet();
-            _printer.GetPrintJobsUpdates(all, 0);
-            Assert.Equal(3, all.Jobs.Rows.Count);
-            Assert.Equal("printer", ((NetworkDataSet.JobsRow)all.Jobs.Rows[0]).PrinterName);
+            since = TimestampProvider.GetCurrentTimeTicks();
+            Assert.Equal("printer", job.PrinterName);
+            _printer.UpdatePrinterName("moved");
+            NetworkDataSet renamed = new NetworkDataSet();
+            _printer.GetPrintJobsUpdates(renamed, since);
+            Assert.Equal(4, renamed.Jobs.Rows.Count);
+            Assert.Equal("moved", ((NetworkDataSet.JobsRow)renamed.Jobs.Rows[3]).PrinterName);
         }
 
         [Fact]
