@@ -53,8 +53,7 @@ namespace Seagull.Framework.Threading
         {
             lock (_waitHandles)
             {
-                if (!_waitHandles.Contains(handle))
-                    _waitHandles.Add(handle);
+                _waitHandles.Add(handle);
             }
         }
 
