@@ -29,6 +29,9 @@ namespace Maestro.Service.Tests
         public void PostedMessagesAreSummedIntoTheCounters()
         {
             PerformancePublisher publisher = PerformancePublisher.Instance;
+            // Messages that other parts posted while the publisher was stopped wait in its queue;
+            // a Stop of the running thread drops them.
+            publisher.Start();
             publisher.Stop();
             Assert.True(publisher.Start());
             try
