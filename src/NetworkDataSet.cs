@@ -23,12 +23,14 @@ namespace Maestro
         }
 
         /// <summary>
-        /// Builds the typed tables, then reads the rows from the serialized diffgram, so a data
-        /// set sent to a peer arrives typed and with its rows.
+        /// Builds the typed tables, then reads the serialized schema, which carries the extended
+        /// properties, and the rows from the diffgram, so a data set sent to a peer arrives typed,
+        /// with its rows and its extended properties (as strings).
         /// </summary>
         protected NetworkDataSet(SerializationInfo info, StreamingContext context)
         {
             InitClass();
+            ReadXmlSchema(new XmlTextReader(new StringReader((string)info.GetValue("XmlSchema", typeof(string)))));
             string diffGram = (string)info.GetValue("XmlDiffGram", typeof(string));
             ReadXml(new XmlTextReader(new StringReader(diffGram)), XmlReadMode.DiffGram);
         }

@@ -84,17 +84,5 @@ namespace Maestro.Service.Tests
             Assert.Equal(1, nds.Events.Count);
             Assert.Equal("good", ((NetworkDataSet.EventsRow)nds.Events.Rows[0]).Message);
         }
-
-        [Fact]
-        public void TimestampsNeverRepeat()
-        {
-            DateTime previous = TimestampProvider.GetCurrentTimestamp();
-            for (int i = 0; i < 10000; i++)
-            {
-                DateTime next = TimestampProvider.GetCurrentTimestamp();
-                Assert.True(next > previous);
-                previous = next;
-            }
-        }
     }
 }

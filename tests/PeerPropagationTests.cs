@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using EventSystem;
 using EventSystem.Router;
 using Maestro.Library.Networking;
 using Xunit;
@@ -90,6 +91,22 @@ namespace Maestro.Service.Tests
         {
             WritePeers("localhost");
             PropagateTwoJobs();
+        }
+
+        [Fact]
+        public void RoutedEventsReachAClientWithTheReplysStamp()
+        {
+            MaestroService.globalEventRouter.RouteEvent(new EventData
+            {
+                Message = "paper out", MessageID = "7", CategoryID = 1, SeverityID = 2,
+                ComputerName = "PC1", PrinterName = "printer", Xml = "<Event />"
+            });
+
+            NetworkDataSet nds = new PrintManagerProxy("localhost", PrintManagerProxy.UserCredentials.LoggedInUser, false)
+                .GetNetworkDataSet(NetworkDataType.Events, null);
+
+            Assert.Equal("paper out", ((NetworkDataSet.EventsRow)nds.Events.Rows[0]).Message);
+            Assert.True(nds.ExtendedProperties.ContainsKey(NetworkDataSet.LastUpdatedTimeUtcKey("Events")));
         }
 
         [Fact]
