@@ -60,6 +60,7 @@ namespace Maestro.Service
 
         public static void InitializeCluster()
         {
+            _serviceRestarting = false;
             try
             {
                 // All failures are swallowed. If the Cluster cannot be created, _cluster stays
@@ -108,8 +109,9 @@ namespace Maestro.Service
 
         public static void CheckForClusterOnline()
         {
-            // Acts only when a cluster exists but no resource was online at startup. The owner
-            // node name is compared case-sensitively with the local name.
+            // Acts only when a cluster exists but no resource was online at startup, and no restart
+            // or stop has been launched since. The owner node name is compared case-sensitively
+            // with the local name.
             if (!_serviceRestarting && _cluster != null && _resource == null)
             {
                 MaestroServiceResource resource = GetOnlineResource();
@@ -175,13 +177,17 @@ namespace Maestro.Service
 
         /// <summary>
         /// Starts a separate process and returns without waiting for it. A launch failure is only
-        /// traced, and StopService behaves the same way.
+        /// traced and leaves the next check free to try again; StopService behaves the same way.
         /// </summary>
         private static void RestartService()
         {
             try
             {
-                Process.Start(Identity.Component.ServicePath, "/restart");
+                // Set once launched, so later checks launch nothing more until the next start.
+                using (Process.Start(Identity.Component.ServicePath, "/restart"))
+                {
+                    _serviceRestarting = true;
+                }
             }
             catch (Exception ex)
             {
@@ -197,7 +203,10 @@ namespace Maestro.Service
         {
             try
             {
-                Process.Start(Identity.Component.ServicePath, "/stop");
+                using (Process.Start(Identity.Component.ServicePath, "/stop"))
+                {
+                    _serviceRestarting = true;
+                }
             }
             catch (Exception ex)
             {

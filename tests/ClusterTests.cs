@@ -73,6 +73,14 @@ namespace Maestro.Service.Tests
                 ClusterHelper.CheckForClusterOnline();
                 Assert.Contains("Restarting service as a cluster resource", trace.Text);
 
+                // The restart is launched once, however often the check runs before it happens.
+                string traced = trace.Text;
+                ClusterHelper.CheckForClusterOnline();
+                Assert.Equal(traced, trace.Text);
+
+                // A service started again in this process checks again.
+                WriteCluster("Offline", "OTHERNODE");
+                ClusterHelper.InitializeCluster();
                 WriteCluster("OnlinePending", "OTHERNODE");
                 ClusterHelper.CheckForClusterOnline();
                 Assert.Contains("Stopping service since it should not run on a passive cluster node", trace.Text);
