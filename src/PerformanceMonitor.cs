@@ -208,6 +208,16 @@ namespace Maestro.Service
             // Dropped so that the next Start builds a fresh thread.
             m_thread = null;
 
+            // The counters are released, so the next Start creates them again in the category it
+            // creates again.
+            foreach (PerformanceCounter counter in new PerformanceCounter[] { m_eventsTotal, m_eventsInTable,
+                m_activeJobs, m_jobsFinalizedTotal, m_jobsFinalizedNotPurged, m_threadsInPool })
+            {
+                if (counter != null)
+                    counter.Dispose();
+            }
+            m_eventsTotal = m_eventsInTable = m_activeJobs = m_jobsFinalizedTotal = m_jobsFinalizedNotPurged = m_threadsInPool = null;
+
             // Removes the category from the machine, so its counters vanish for every reader; a
             // failure is only traced.
             DeleteCategories();
@@ -442,15 +452,22 @@ namespace Maestro.Service
                 return;
             }
 
-            // Each counter shows the sum over all thread entries.
+            // Each counter shows the sum over all thread entries; a field still at Int32.MinValue
+            // was never reported and adds nothing.
             foreach (PerformanceMsg Stat in m_stats)
             {
-                m_summer.EventsTotal += Stat.EventsTotal;
-                m_summer.EventsInTable += Stat.EventsInTable;
-                m_summer.ActiveJobs += Stat.ActiveJobs;
-                m_summer.JobsFinalizedTotal += Stat.JobsFinalizedTotal;
-                m_summer.JobsFinalizedNotPurged += Stat.JobsFinalizedNotPurged;
-                m_summer.ThreadsInPool += Stat.ThreadsInPool;
+                if (Stat.EventsTotal != Int32.MinValue)
+                    m_summer.EventsTotal += Stat.EventsTotal;
+                if (Stat.EventsInTable != Int32.MinValue)
+                    m_summer.EventsInTable += Stat.EventsInTable;
+                if (Stat.ActiveJobs != Int32.MinValue)
+                    m_summer.ActiveJobs += Stat.ActiveJobs;
+                if (Stat.JobsFinalizedTotal != Int32.MinValue)
+                    m_summer.JobsFinalizedTotal += Stat.JobsFinalizedTotal;
+                if (Stat.JobsFinalizedNotPurged != Int32.MinValue)
+                    m_summer.JobsFinalizedNotPurged += Stat.JobsFinalizedNotPurged;
+                if (Stat.ThreadsInPool != Int32.MinValue)
+                    m_summer.ThreadsInPool += Stat.ThreadsInPool;
             }
 
             // RawValue sets the absolute value; the counter is not incremented.

@@ -39,9 +39,11 @@ namespace Maestro.Service.Tests
                 publisher.PostResult(Message(1, 2));
                 publisher.PostResult(Message(2, 5));
                 publisher.PostResult(Message(1, 3));
+                // A thread that reports only its events adds nothing to the other counters.
+                publisher.PostResult(new PerformanceMsg { ThreadID = 3, EventsTotal = 1 });
 
                 // Totals add up per thread; the other counters take each thread's latest value.
-                Assert.True(TestSupport.WaitFor(() => Counter("Total number of events") == 10));
+                Assert.True(TestSupport.WaitFor(() => Counter("Total number of events") == 11));
                 Assert.Equal(8, Counter("Number of events in table"));
                 Assert.Equal(8, Counter("Number of active jobs"));
                 Assert.Equal(10, Counter("Total number of jobs finalized"));
