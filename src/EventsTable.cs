@@ -92,6 +92,7 @@ namespace Maestro.Service
             {
                 if (disposing)
                 {
+                    _eventRouter.OnEventReceived -= new EventRouter.EventReceivedHandler(OnEventMessage);
 					_purgeTimer.Dispose();
                     _networkDataSet.Dispose();
                 }
@@ -112,20 +113,20 @@ namespace Maestro.Service
                 NetworkDataSet.EventsRow row;
                 lock(_networkDataSet.Events)
                 {
-                    // Only row creation needs the lock. The detached row is filled outside it and
-                    // becomes visible at AddEventsRow.
+                    // A detached row keeps its values in the table's shared column storage, so it
+                    // is filled under the lock too. It becomes visible at AddEventsRow.
                     row         = _networkDataSet.Events.NewEventsRow();                
+                    row.EventGuid       = Guid.NewGuid().ToString("B");  // pad with braces
+                    row.Message         = eventDataArgs.EventData.Message;
+                    // A non-numeric MessageID throws here, and so does malformed XML in
+                    // RemoveUnusedNodes. The catch below only traces, so the event is dropped.
+                    row.MessageID       = Int32.Parse(eventDataArgs.EventData.MessageID);
+                    row.Category        = eventDataArgs.EventData.CategoryID;
+                    row.Severity        = eventDataArgs.EventData.SeverityID;
+                    row.ComputerName    = eventDataArgs.EventData.ComputerName;
+                    row.PrinterName     = eventDataArgs.EventData.PrinterName;
+                    row.ContextData     = RemoveUnusedNodes(eventDataArgs.EventData.Xml);
                 }
-				row.EventGuid       = Guid.NewGuid().ToString("B");  // pad with braces
-                row.Message         = eventDataArgs.EventData.Message;
-                // A non-numeric MessageID throws here, and so does malformed XML in
-                // RemoveUnusedNodes. The catch below only traces, so the event is dropped.
-                row.MessageID       = Int32.Parse(eventDataArgs.EventData.MessageID);
-                row.Category        = eventDataArgs.EventData.CategoryID;
-                row.Severity        = eventDataArgs.EventData.SeverityID;
-                row.ComputerName    = eventDataArgs.EventData.ComputerName;
-                row.PrinterName     = eventDataArgs.EventData.PrinterName;
-                row.ContextData     = RemoveUnusedNodes(eventDataArgs.EventData.Xml);
                 
                 lock (_networkDataSet.Events)
                 {
