@@ -321,8 +321,10 @@ namespace Maestro.Service {
 
                     // CreateDatabase needs the target folder to exist already, which is why the
                     // directory is created first.
-                    SqlCeEngine engine = new SqlCeEngine(_dbConnectionString);
-                    engine.CreateDatabase();
+                    using (SqlCeEngine engine = new SqlCeEngine(_dbConnectionString))
+                    {
+                        engine.CreateDatabase();
+                    }
                 }
 
                 using (SqlCeCommand sqlCommand = _dbConnection.CreateCommand() as SqlCeCommand)

@@ -9,7 +9,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
-    public sealed class SqlCeEngine
+    public sealed class SqlCeEngine : IDisposable
     {
         private readonly string _connectionString;
 
@@ -27,6 +27,13 @@ namespace System.Data.SqlServerCe
             if (File.Exists(path))
                 throw new IOException("The database file already exists: " + path);
             SqliteConnection.CreateFile(path);
+        }
+
+        /// <summary>
+        /// Holds nothing to release; the callers dispose it as they would the real engine.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         internal static string DataSource(string connectionString)
