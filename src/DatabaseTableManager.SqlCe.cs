@@ -93,11 +93,8 @@ namespace Maestro.Service {
                 if (fromBuffer && (sinceTicks > 0))
                 {
                     // Add all data from the peer update table
-                    bool _lock_taken = false;
-                    object _lock = this._peerUpdatedTable;
-                    try
+                    lock (_peerUpdatedTable)
                     {
-                        Monitor.Enter(_lock, ref _lock_taken);
                         if (_peerUpdatedTable.Rows.Count > 0)
                         {
                             foreach (DataRow dataRow in _peerUpdatedTable.Rows)
@@ -113,14 +110,6 @@ namespace Maestro.Service {
                         // row is handed out at most once. A row merged after this point waits for
                         // the next request.
                         _peerUpdatedTable.Clear();
-                    }
-                    finally
-                    {
-                        if (_lock_taken)
-                        {
-                            Monitor.Exit(_lock);
-                        }
-
                     }
                 }
             }
@@ -200,22 +189,12 @@ namespace Maestro.Service {
                             // peer data queue.
                             if (dataRowAffected != null)
                             {
-                                bool _lock_taken = false;
-                                object _lock = this._peerUpdatedTable;
-                                try
+                                lock (_peerUpdatedTable)
                                 {
-                                    Monitor.Enter(_lock, ref _lock_taken);
                                     // OverwriteChanges replaces a buffered row that has the same
                                     // key, so repeated updates to one row leave only its latest
                                     // values waiting.
                                     _peerUpdatedTable.LoadDataRow(dataRowAffected.ItemArray, LoadOption.OverwriteChanges);
-                                }
-                                finally
-                                {
-                                    if (_lock_taken)
-                                    {
-                                        Monitor.Exit(_lock);
-                                    }
                                 }
                             }
                         }
@@ -301,14 +280,10 @@ namespace Maestro.Service {
 
         private void SetupDataTableConnection(string filePath)
         {
-            bool _lock_taken = false;
             // A lock shared by all table managers, so two managers on the same file cannot race to
             // create the database or its tables.
-            object _lock = DatabaseTableManager._dbCreationSyncObject;
-            try
+            lock (DatabaseTableManager._dbCreationSyncObject)
             {
-                Monitor.Enter(_lock, ref _lock_taken);
-
                 if (!File.Exists(filePath))
                     // DB doesn't exist. create it.
                 {
@@ -355,13 +330,6 @@ namespace Maestro.Service {
                             DatabaseSchema.UpdateDatabaseTableSchema(_dbConnection, dbDataAdapter, _dbTableParameters.dataTable);
                         }
                     }
-                }
-            }
-            finally
-            {
-                if (_lock_taken)
-                {
-                    Monitor.Exit(_lock);
                 }
             }
         }

@@ -39,20 +39,9 @@ namespace Maestro.Service
 
         public void QueueDataToPropagate(UpdateNetworkDataSetParameters parameters)
         {
-            bool _lock_taken = false;
-            object _lock = this._dataQueue;
-            try
+            lock (_dataQueue)
             {
-                Monitor.Enter(_lock, ref _lock_taken);
                 _dataQueue.Enqueue(parameters);
-            }
-            finally
-            {
-                if (_lock_taken)
-                {
-                    Monitor.Exit(_lock);
-                }
-
             }
 
             // The event is set after the lock is released. Since it is an auto-reset event,
@@ -92,22 +81,11 @@ namespace Maestro.Service
                             {
                                 UpdateNetworkDataSetParameters dataToPropagate = null;
 
-                                bool _lock_taken = false;
-                                object _lock = this._dataQueue;
-                                try
+                                lock (_dataQueue)
                                 {
-                                    Monitor.Enter(_lock, ref _lock_taken);
                                     if (_dataQueue.Count > 0)
                                     {
                                         dataToPropagate = _dataQueue.Dequeue();
-                                    }
-
-                                }
-                                finally
-                                {
-                                    if (_lock_taken)
-                                    {
-                                        Monitor.Exit(_lock);
                                     }
                                 }
 
