@@ -54,7 +54,7 @@ namespace Maestro.Service
             // create the conditional Event purger
             _purgeTimer = new System.Timers.Timer();
             _purgeTimer.Elapsed  += new ElapsedEventHandler(PurgeStaleEvents);
-            _purgeTimer.Interval  = (double)_purgeInterval;   // 1 mins
+            _purgeTimer.Interval  = _purgeInterval;   // 1 mins
             _purgeTimer.AutoReset = true;
             _purgeTimer.Enabled   = true;
         }
