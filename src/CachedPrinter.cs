@@ -313,7 +313,7 @@ namespace Maestro.Service
                         }
                         throw;
                     }
-                } // SyncLock
+                } // lock (_jobsSyncObject)
             }
             finally
             {
@@ -373,7 +373,7 @@ namespace Maestro.Service
                         }
                         throw;
                     }
-                } // SyncLock
+                } // lock (_jobsSyncObject)
             }
             finally
             {
